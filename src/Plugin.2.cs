@@ -213,28 +213,6 @@ namespace CruiserRecall {
   }
   static void Tip(string text){if(HUDManager.Instance)HUDManager.Instance.DisplayTip("Cruiser Recall",text,false,false,"LC_Tip1");}
  }
- [HarmonyPatch(typeof(GrabbableObject),nameof(GrabbableObject.ItemActivate))]
- static class RemoteUsePatch{
-  [HarmonyPrefix]static bool Prefix(GrabbableObject __instance,bool buttonDown){
-   if(!__instance.GetComponent<RemoteMarker>())return true;
-   // The original ItemActivate never runs for a remote. Only the press, not the release, triggers
-   // a recall.
-   if(buttonDown)Plugin.Instance.Activate(__instance);return false;
-  }
- }
-
- [HarmonyPatch(typeof(VehicleController),"OnCollisionEnter")]
- static class WarpCollisionPatch{
-  [HarmonyPrefix]static bool Prefix(VehicleController __instance)=>!Plugin.Instance.Warping(__instance);
- }
- [HarmonyPatch(typeof(VehicleController),"CarReactToObstacle")]
- static class WarpObstaclePatch{
-  /// <summary>
-  /// While a warp is in progress, the obstacle check reports no reaction and the original is
-  /// skipped.
-  /// </summary>
-  [HarmonyPrefix]static bool Prefix(VehicleController __instance,ref bool __result){if(!Plugin.Instance.Warping(__instance))return true;__result=false;return false;}
- }
 
  internal static class RecallAudio{
   static AudioClip button,teleport;
@@ -262,5 +240,4 @@ namespace CruiserRecall {
    UnityEngine.Object.Destroy(speaker,clip.length+.1f);
   }
  }
- internal sealed class RemoteMarker:MonoBehaviour{}
 }

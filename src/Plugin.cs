@@ -280,3 +280,29 @@ static void Tip(string text)
 if(HUDManager.Instance)HUDManager.Instance.DisplayTip("Cruiser Recall",text,false,false,"LC_Tip1");
 }
 }
+[HarmonyPatch(typeof(GrabbableObject),nameof(GrabbableObject.ItemActivate))]
+static class RemoteUsePatch{
+[HarmonyPrefix]static bool Prefix(GrabbableObject __instance,bool buttonDown){
+if(!__instance.GetComponent<RemoteMarker>())return true;
+// The original ItemActivate never runs for a remote. Only the press, not the release, triggers
+// a recall.
+if(buttonDown)Plugin.Instance.Activate(__instance);return false;
+}
+}
+[HarmonyPatch(typeof(VehicleController),"OnCollisionEnter")]
+static class WarpCollisionPatch{
+[HarmonyPrefix]static bool Prefix(VehicleController __instance)=>!Plugin.Instance.Warping(__instance);
+}
+[HarmonyPatch(typeof(VehicleController),"CarReactToObstacle")]
+static class WarpObstaclePatch{
+/// <summary>
+/// While a warp is in progress, the obstacle check reports no reaction and the original is
+/// skipped.
+/// </summary>
+[HarmonyPrefix]static bool Prefix(VehicleController __instance,ref bool __result){if(!Plugin.Instance.Warping(__instance))return true;__result=false;return false;}
+}
+internal sealed class RemoteMarker:MonoBehaviour{}
+/// <summary>
+/// Lives on the hidden runner object and drives the plugin every frame.
+/// </summary>
+sealed class Runner:MonoBehaviour{void Update()=>Plugin.Instance.Tick();}

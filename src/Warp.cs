@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 
 namespace CruiserRecall;
-internal sealed class CargoPose{internal ulong Id;internal float X,Y,Z,Qx,Qy,Qz,Qw=1;}
 internal sealed class WarpPacket{
 /// <summary>
 /// Both peers must use the same Protocol value; TryDecode rejects any other.
