@@ -104,14 +104,13 @@ namespace Unity.Netcode
 
         void Awake() => Singleton = this;
 
-        /// <summary>Opens a new bus with this game as client 0, and spawns the objects placed in the scene.</summary>
+        /// <summary>Opens a new bus with this game as client 0.</summary>
         public bool StartHost()
         {
             bus = new Dictionary<ulong, Queue<(ulong, string, byte[])>> { [ServerClientId] = new Queue<(ulong, string, byte[])>() };
             AppDomain.CurrentDomain.SetData(BusKey, bus);
             Listen(true, ServerClientId);
             ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
-            foreach (NetworkObject o in FindObjectsOfType<NetworkObject>().Where(o => !o.IsSpawned)) o.Spawn();
             return true;
         }
 
