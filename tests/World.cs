@@ -24,9 +24,20 @@ static class World
         return level;
     }
 
+    /// <summary>Joins the host's session as client 1, whose messages the test sends and reads.</summary>
+    public static Queue<(ulong, string, byte[])> Join()
+    {
+        var inbox = Bus[1] = new Queue<(ulong, string, byte[])>();
+        Post(1, 0, "__connect", new byte[0]);
+        Frames(1);
+        return inbox;
+    }
+
+    static Dictionary<ulong, Queue<(ulong, string, byte[])>> Bus => (Dictionary<ulong, Queue<(ulong, string, byte[])>>)AppDomain.CurrentDomain.GetData("Unity.Netcode.Bus");
+
     /// <summary>Puts a message on the bus as the given peer sends it, to reach the other at its next frame.</summary>
     public static void Post(ulong from, ulong to, string name, byte[] data)
-        => ((Dictionary<ulong, Queue<(ulong, string, byte[])>>)AppDomain.CurrentDomain.GetData("Unity.Netcode.Bus"))[to].Enqueue((from, name, data));
+        => Bus[to].Enqueue((from, name, data));
 
     /// <summary>What the game prints while the action runs.</summary>
     public static string Printed(Action action)
