@@ -26,7 +26,6 @@ namespace Unity.Netcode
     {
         readonly byte[] buffer; int position;
         public FastBufferWriter(int size, Allocator allocator) { buffer = new byte[size]; }
-        public int Length => position;
         Span<byte> Take(int count)
         {
             if (position + count > buffer.Length) throw new OverflowException("Writing past the end of the buffer");

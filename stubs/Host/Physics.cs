@@ -16,7 +16,7 @@ namespace UnityEngine
         public Vector3 point, normal;
     }
 
-    public class Collision { public Vector3 relativeVelocity; }
+    public class Collision { }
 
     /// <summary>An oriented box: its centre, its three unit axes and its half size along each.</summary>
     internal sealed class Box
@@ -77,7 +77,7 @@ namespace UnityEngine
         internal override Box Shape(Vector3 position, Quaternion rotation) => sharedMesh ? Shape(sharedMesh.bounds, position, rotation) : null;
     }
 
-    public class SphereCollider : Collider { public float radius = .5f; }
+    public class SphereCollider : Collider { }
 
     public class WheelCollider : Collider
     {
