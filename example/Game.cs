@@ -13,13 +13,13 @@ public static class Game
     static Level level;
 
     /// <summary>BepInEx starts LethalLib and the plugin, the level loads, and the session starts.</summary>
-    public static void Start(string name, bool host)
+    public static Level Start(string name, bool host)
     {
         EngineLoop.Name = name;
         Chainloader.Start(typeof(LethalLib.Plugin).Assembly, typeof(CruiserRecall.Plugin).Assembly);
         var network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         if (host) network.StartHost(); else network.StartClient();
-        level = Level.Build();
+        return level = Level.Build();
     }
 
     public static void Step(int frames, float seconds)

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using BepInEx.Bootstrap;
 using Example;
-using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -15,11 +13,8 @@ static class World
     public static Level Load(bool host = true)
     {
         EngineLoop.ClearScene();
-        Chainloader.Start(typeof(LethalLib.Plugin).Assembly, typeof(CruiserRecall.Plugin).Assembly);
-        var network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
-        if (host) network.StartHost();
-        else { AppDomain.CurrentDomain.SetData("Unity.Netcode.Bus", new Dictionary<ulong, Queue<(ulong, string, byte[])>> { [0] = new() }); network.StartClient(); }
-        Level level = Level.Build();
+        if (!host) AppDomain.CurrentDomain.SetData("Unity.Netcode.Bus", new Dictionary<ulong, Queue<(ulong, string, byte[])>> { [0] = new() });
+        Level level = Game.Start("", host);
         EngineLoop.Step();
         return level;
     }
