@@ -22,7 +22,7 @@ public static class Game
         return level = Level.Build();
     }
 
-    public static void Step(int frames, float seconds)
+    public static void Step(int frames, float seconds = 1 / 60f)
     {
         for (int i = 0; i < frames; i++) EngineLoop.Step(seconds);
     }

@@ -34,7 +34,7 @@ public sealed class Level
         return g.AddComponent<T>();
     }
 
-    public static Level Build(int players = 2)
+    public static Level Build()
     {
         var level = new Level();
         Box("Ground", null, new Vector3(0, -.5f, 0), new Vector3(200, 1, 200), "Terrain");
@@ -69,7 +69,7 @@ public sealed class Level
             return (GrabbableObject)prop;
         }).ToArray();
 
-        level.Players = Enumerable.Range(0, players).Select(i =>
+        level.Players = Enumerable.Range(0, 2).Select(i =>
         {
             var player = Networked<PlayerControllerB>(new GameObject("Player " + i), 300 + (uint)i);
             player.transform.SetPositionAndRotation(new Vector3(4 * i, 0, 0), Quaternion.Euler(0, 90 * i, 0));

@@ -25,7 +25,7 @@ public class ClientTests
         Cargo = cargo.Select(id => new CargoPose { Id = id, Y = 2, Z = -1, Qy = .6f, Qw = .8f }).ToArray()
     }.Encode();
 
-    static string Send(string name, byte[] data, int frames = 1) => World.Printed(() => { World.Post(0, 1, name, data); World.Frames(frames); });
+    static string Send(string name, byte[] data, int frames = 1) => World.Printed(() => { World.Post(0, 1, name, data); Game.Step(frames); });
 
     [Fact]
     public void ClientsPressIsRecalledByTheHostAndWarpsTheClient()
@@ -78,7 +78,7 @@ public class ClientTests
         Send(Warp, Packet(1, 3, 2, 50), 30);
         World.Near(new Vector3(-12, 0, -8), level.Car.transform.position);
         late.NetworkObject.Register(NetworkManager.Singleton, 50, 0);
-        World.Frames(1);
+        Game.Step(1);
         World.Near(new Vector3(3, 1, 5), level.Car.transform.position);
         World.Near(level.Car.transform.TransformPoint(new Vector3(0, 2, -1)), late.transform.position);
     }
@@ -89,7 +89,7 @@ public class ClientTests
         Level level = Client();
         string printed = Send(Warp, Packet(1, 3, 2, 60), 4 * 60);
         World.Near(new Vector3(-12, 0, -8), level.Car.transform.position);
-        printed += World.Printed(() => World.Frames(70));
+        printed += World.Printed(() => Game.Step(70));
         Assert.Contains("Cruiser recall applied without some cargo objects that never appeared on this client.", printed);
         World.Near(new Vector3(3, 1, 5), level.Car.transform.position);
 

@@ -16,11 +16,11 @@ public class HostTests
     static Level WithRemote()
     {
         Level level = World.Load();
-        Level.Buy(0); level.Grab(); World.Frames(1);
+        Level.Buy(0); level.Grab(); Game.Step(1);
         return level;
     }
 
-    static string Press(Level level) => World.Printed(() => { level.Players[0].currentlyHeldObjectServer.ItemActivate(true, true); World.Frames(2); });
+    static string Press(Level level) => World.Printed(() => { level.Players[0].currentlyHeldObjectServer.ItemActivate(true, true); Game.Step(2); });
 
     [Fact]
     public void LoadRegistersTheRemoteInTheStoreAndPatchesTheGame()
@@ -62,7 +62,7 @@ public class HostTests
         Level level = WithRemote();
         Assert.Contains("Cruiser recalled.", Press(level));
         CustomMessagingManager messages = NetworkManager.Singleton.CustomMessagingManager;
-        NetworkManager.Singleton.Shutdown(); World.Frames(1);
+        NetworkManager.Singleton.Shutdown(); Game.Step(1);
         Assert.Empty(messages.handlers);
         Assert.Contains("Cruiser recalled.", Press(WithRemote()));
     }
@@ -80,7 +80,7 @@ public class HostTests
         Assert.Contains("Cruiser Recall buttonpress", printed);
         Assert.Contains("\"Cruiser Recall teleport\" at (0.00, 0.60, 4.30)", printed);
         Assert.Contains("tip \"Cruiser Recall\": Cruiser recalled.", printed);
-        World.Frames(10);
+        Game.Step(10);
         Assert.Contains("Cooldown: 60s remaining.", Press(level));
     }
 
@@ -126,7 +126,7 @@ public class HostTests
         Level level = World.Load();
         var inbox = World.Join();
         GrabbableObject remote = Level.Buy(1);
-        string Request(byte[] payload) => World.Printed(() => { inbox.Clear(); World.Post(1, 0, Messages[0], payload); World.Frames(2); });
+        string Request(byte[] payload) => World.Printed(() => { inbox.Clear(); World.Post(1, 0, Messages[0], payload); Game.Step(2); });
 
         Assert.Empty(Request(BitConverter.GetBytes(remote.NetworkObjectId)));
         level.Grab();
@@ -156,7 +156,7 @@ public class HostTests
         collide.Invoke(car, new object[] { new Collision() });
         Assert.False(car.CarReactToObstacle(Vector3.zero, Vector3.zero, Vector3.zero));
         Assert.Equal(hp, car.carHP);
-        World.Frames(1, .75f);
+        Game.Step(1, .75f);
         collide.Invoke(car, new object[] { new Collision() });
         Assert.True(car.CarReactToObstacle(Vector3.zero, Vector3.zero, Vector3.zero));
         Assert.Equal(hp - 2, car.carHP);

@@ -33,13 +33,13 @@ public class PlacementTests
     {
         Level level = World.Load();
         GrabbableObject remote = Level.Buy(1);
-        level.Grab(); World.Frames(1);
+        level.Grab(); Game.Step(1);
         Transform hand = level.Hands[1];
         World.Near(Vector3.up, remote.transform.forward);
         World.Near(-level.Players[1].transform.forward, remote.transform.rotation * Vector3.up);
         World.Near(hand.position, remote.transform.TransformPoint(new Vector3(0, 0, -.1f)));
 
-        remote.isPocketed = true; World.Frames(1);
+        remote.isPocketed = true; Game.Step(1);
         World.Near(hand.position, remote.transform.position);
         World.Near(hand.forward, remote.transform.forward);
     }

@@ -15,7 +15,7 @@ static class World
         EngineLoop.ClearScene();
         if (!host) AppDomain.CurrentDomain.SetData("Unity.Netcode.Bus", new Dictionary<ulong, Queue<(ulong, string, byte[])>> { [0] = new() });
         Level level = Game.Start("", host);
-        EngineLoop.Step();
+        Game.Step(1);
         return level;
     }
 
@@ -24,7 +24,7 @@ static class World
     {
         var inbox = Bus[1] = new Queue<(ulong, string, byte[])>();
         Post(1, 0, "__connect", new byte[0]);
-        Frames(1);
+        Game.Step(1);
         return inbox;
     }
 
@@ -41,11 +41,6 @@ static class World
         Console.SetOut(text);
         try { action(); } finally { Console.SetOut(old); }
         return text.ToString();
-    }
-
-    public static void Frames(int count, float seconds = 1 / 60f)
-    {
-        for (int i = 0; i < count; i++) EngineLoop.Step(seconds);
     }
 
     public static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, $"expected {expected}, got {actual}");
