@@ -20,7 +20,7 @@ public class HostTests
         return level;
     }
 
-    static string Press(Level level) => World.Printed(() => { level.Players[0].currentlyHeldObjectServer.ItemActivate(true, true); Game.Step(2); });
+    static string Press() => World.Printed(() => { Game.Press(); Game.Step(2); });
 
     [Fact]
     public void LoadRegistersTheRemoteInTheStoreAndPatchesTheGame()
@@ -59,12 +59,13 @@ public class HostTests
     [Fact]
     public void SessionEndDropsTheHandlersAndTheCooldown()
     {
-        Level level = WithRemote();
-        Assert.Contains("Cruiser recalled.", Press(level));
+        WithRemote();
+        Assert.Contains("Cruiser recalled.", Press());
         CustomMessagingManager messages = NetworkManager.Singleton.CustomMessagingManager;
         NetworkManager.Singleton.Shutdown(); Game.Step(1);
         Assert.Empty(messages.handlers);
-        Assert.Contains("Cruiser recalled.", Press(WithRemote()));
+        WithRemote();
+        Assert.Contains("Cruiser recalled.", Press());
     }
 
     [Fact]
@@ -72,7 +73,7 @@ public class HostTests
     {
         Level level = WithRemote();
         Vector3 cargo = level.Car.transform.InverseTransformPoint(level.Cargo[1].transform.position);
-        string printed = Press(level);
+        string printed = Press();
         World.Near(new Vector3(0, .6f, 4.3f), level.Car.transform.position);
         Assert.Equal(0, level.Car.transform.eulerAngles.y, 3);
         World.Near(level.Car.transform.TransformPoint(cargo), level.Cargo[1].transform.position);
@@ -81,7 +82,7 @@ public class HostTests
         Assert.Contains("\"Cruiser Recall teleport\" at (0.00, 0.60, 4.30)", printed);
         Assert.Contains("tip \"Cruiser Recall\": Cruiser recalled.", printed);
         Game.Step(10);
-        Assert.Contains("Cooldown: 60s remaining.", Press(level));
+        Assert.Contains("Cooldown: 60s remaining.", Press());
     }
 
     [Theory]
@@ -116,7 +117,7 @@ public class HostTests
                 }
                 break;
         }
-        Assert.Contains($"tip \"Cruiser Recall\": {tip}", Press(level));
+        Assert.Contains($"tip \"Cruiser Recall\": {tip}", Press());
         Assert.Equal(before, level.Car.transform.position);
     }
 
@@ -149,7 +150,7 @@ public class HostTests
     public void CrashesAreIgnoredForAMomentAfterAWarp()
     {
         Level level = WithRemote();
-        Press(level);
+        Press();
         VehicleController car = level.Car;
         MethodInfo collide = AccessTools.Method(typeof(VehicleController), "OnCollisionEnter");
         int hp = car.carHP;
