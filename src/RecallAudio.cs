@@ -9,8 +9,8 @@ static AudioClip LoadClip(string name)
 {
 using var s=typeof(Plugin).Assembly.GetManifestResourceStream("CruiserRecall."+name+".pcm"); using var m=new MemoryStream(); s.CopyTo(m);
 // Decoded samples become a mono 24000 Hz clip, one sample per element.
-var pcm=AudioSamples.Decode(m.ToArray()); var data=pcm; var clip=AudioClip.Create("Cruiser Recall "+name,data.Length,1,24000,false);
-if(!clip.SetData(data,0)) throw new System.InvalidOperationException("Cannot initialize "+name+" audio.");
+var pcm=AudioSamples.Decode(m.ToArray()); var clip=AudioClip.Create("Cruiser Recall "+name,pcm.Length,1,24000,false);
+if(!clip.SetData(pcm,0)) throw new System.InvalidOperationException("Cannot initialize "+name+" audio.");
 return clip;
 }
 internal static void PlayButton(Vector3 position) => Play(button, position, 10);
