@@ -88,7 +88,7 @@ nextLocalUse=Time.unscaledTime+.1f;
 // The host runs the recall directly instead of messaging itself.
 if(network.IsServer){Execute(network.LocalClientId,item.NetworkObjectId);return;}
 using var writer=new FastBufferWriter(8,Allocator.Temp);
-var id=item.NetworkObjectId; writer.WriteValueSafe(id);
+writer.WriteValueSafe(item.NetworkObjectId);
 network.CustomMessagingManager.SendNamedMessage(Request,NetworkManager.ServerClientId,writer,NetworkDelivery.ReliableSequenced);
 }
 void ReceiveRequest(ulong sender,FastBufferReader reader)
