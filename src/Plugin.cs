@@ -30,7 +30,7 @@ void Awake()
 Instance=this; RecallAudio.Load(); RemoteItem.Register(); new Harmony(Id).PatchAll();
 var runner=new GameObject("CruiserRecall.Runner"){hideFlags=HideFlags.HideAndDontSave};
 DontDestroyOnLoad(runner); runner.AddComponent<Runner>();
-Logger.LogInfo("Cruiser Recall 0.2.1 loaded. Store price: 250 credits. Host and all clients required.");
+Logger.LogInfo("Cruiser Recall "+Version+" loaded. Store price: 250 credits. Host and all clients required.");
 }
 internal void Tick()
 {
@@ -133,7 +133,7 @@ if(car.currentDriver||car.currentPassenger||round.allPlayerScripts.Any(p=>p&&p.i
 var cargo=Placement.Cargo(car);
 // The client accepts at most 36900 bytes (36 + 1024 × 36), so this cap must change together with
 // that limit.
-if(cargo.Count>1024){Tell(sender,"Too much cargo.");return;}
+if(cargo.Count>WarpPacket.MaxCargo){Tell(sender,"Too much cargo.");return;}
 if(!Placement.Find(car,player,cargo,out var position,out var yaw,out var reason,text=>Logger.LogInfo(text)))
 {Tell(sender,RecallRules.PlacementMessage(reason));return;}
 var packet=new WarpPacket{Car=car.NetworkObjectId,Revision=++revision,X=position.x,Y=position.y,Z=position.z,Yaw=yaw};
