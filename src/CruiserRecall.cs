@@ -143,7 +143,7 @@ namespace CruiserRecall {
     if (c.enabled && !c.isTrigger && c.gameObject.activeInHierarchy && !DetectionOnly(c)) {
      // Passing true makes Encapsulate extend the hull with the cargo corners instead of starting a
      // new box.
-     bool firstItemBound = true; Encapsulate(car.transform, c, ref b, ref firstItemBound);
+     bool any = true; Encapsulate(car.transform, c, ref b, ref any);
     }
    log(string.Format("Placement: player={0}, cruiserScale={1}, hullCentreMetres={2}, hullSizeMetres={3}, cargo={4}.",
      player.transform.position, car.transform.lossyScale, b.center, b.size, items.Count));
