@@ -206,7 +206,7 @@ namespace CruiserRecall {
      Vector3 root = centre - rotation * new Vector3(b.center.x, 0, b.center.z);
      // Places the lowest hull point .6 m above the highest ground sample. For example, max 10 and
      // b.min.y -.9 give root.y 11.5.
-     root.y = max - b.min.y + .6f;
+     root.y = max - b.min.y + RecallRules.SpawnLift;
      Vector3 boxCentre = root + rotation * b.center; Vector3 clearHalf = new Vector3(extents.x + .08f,
       extents.y + .02f, extents.z + .08f);
      bodyBox.size = clearHalf * 2;
