@@ -107,10 +107,10 @@ namespace CruiserRecall
             prop.propColliders = new[] { collider }; prop.originalScale = Vector3.one;
             prop.useCooldown = .1f;
 
-            // The price passed here is the shop price, kept equal to creditsWorth.
+            // The price passed here is the shop price, equal to creditsWorth.
             asm.GetType("LethalLib.Modules.Items")
                 .GetMethod("RegisterShopItem", new[] { typeof(Item), typeof(int) })
-                .Invoke(null, new object[] { item, 250 });
+                .Invoke(null, new object[] { item, item.creditsWorth });
 
             Material Mat(Color color)
             {
