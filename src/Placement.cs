@@ -165,7 +165,7 @@ namespace CruiserRecall
                 {
                     if(boxHit==clearQuery || Own(boxHit,car,cargo) || !CanStopCar(boxHit,body)) continue;
                     // Overlap alone does not block; the computed penetration depth decides.
-                    if(RecallRules.PenetrationBlocks(Physics.ComputePenetration(clearQuery,boxCentre,rotation,boxHit,((Component)boxHit).transform.position,((Component)boxHit).transform.rotation,out _,out float depth),depth))
+                    if(RecallRules.PenetrationBlocks(Physics.ComputePenetration(clearQuery,boxCentre,rotation,boxHit,boxHit.transform.position,boxHit.transform.rotation,out _,out float depth),depth))
                     {blocking=boxHit;blockingDepth=depth;break;}
                 }
                 if(blocking)
