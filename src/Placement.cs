@@ -157,7 +157,7 @@ namespace CruiserRecall
                 if(!RecallRules.Supported(lo,hi,player.transform.position.y)){failure="terrain height varies too much";log($"Placement candidate {candidate+1} rejected: {failure}; min={lo:F2}, max={hi:F2}, playerY={player.transform.position.y:F2}.");continue;}
                 // Root is moved so the hull centre sits over the sample centre, and lifted 0.6 m
                 // above the highest ground hit.
-                Vector3 root=centre-rotation*new Vector3(hull.center.x,0,hull.center.z);root.y=hi-hull.min.y+0.6f;
+                Vector3 root=centre-rotation*new Vector3(hull.center.x,0,hull.center.z);root.y=hi-hull.min.y+RecallRules.SpawnLift;
                 // The clearance box is padded by 0.08 m on each side and 0.02 m vertically.
                 Vector3 boxCentre=root+rotation*hull.center,clearHalf=new Vector3(e.x+0.08f,e.y+0.02f,e.z+0.08f);clearQuery.size=clearHalf*2f;
                 Collider blocking=null;float blockingDepth=0f;

@@ -63,7 +63,7 @@ namespace CruiserRecall {
    if(!network||Time.unscaledTime<nextLocalUse)return;nextLocalUse=Time.unscaledTime+.1f;
    var id=item.NetworkObjectId;
    if(network.IsServer)Execute(network.LocalClientId,id);
-   else using(var w=new FastBufferWriter(8,Allocator.Temp)){w.WriteValueSafe(id);network.CustomMessagingManager.SendNamedMessage(Request,0UL,w,NetworkDelivery.ReliableSequenced);}
+   else using(var w=new FastBufferWriter(8,Allocator.Temp)){w.WriteValueSafe(id);network.CustomMessagingManager.SendNamedMessage(Request,NetworkManager.ServerClientId,w,NetworkDelivery.ReliableSequenced);}
   }
   void ReceiveRequest(ulong sender,FastBufferReader reader){
    // The payload must be exactly one ulong (8 bytes). Anything else is ignored.
@@ -101,7 +101,7 @@ namespace CruiserRecall {
     if(car.currentDriver||car.currentPassenger||h.allPlayerScripts.Any(p=>p&&p.isPlayerControlled&&!p.isPlayerDead&&occupiedBounds.Contains(Placement.RootMetres(car.transform,p.transform.position)))){Tell(sender,"Everyone must get off the cruiser.");return;}
     var cargo=Placement.Cargo(car);
     // Above 1024 loose objects the recall is refused, which keeps the warp packet bounded.
-    if(cargo.Count>1024){Tell(sender,"Too much cargo.");return;}
+    if(cargo.Count>WarpPacket.MaxCargo){Tell(sender,"Too much cargo.");return;}
     if(!Placement.Find(car,player,cargo,out Vector3 target,out float yaw,out string code,m=>Logger.LogInfo(m))){
      Tell(sender,RecallRules.PlacementMessage(code));return;}
     var packet=new WarpPacket{Car=car.NetworkObjectId,Revision=++revision,X=target.x,Y=target.y,Z=target.z,Yaw=yaw};
