@@ -73,9 +73,9 @@ namespace CruiserRecall {
   }
   void Execute(ulong sender,ulong remote){
    if(!network||!network.IsServer||!network.ConnectedClients.ContainsKey(sender))return;
-   var h=StartOfRound.Instance;
-   var player=h?h.allPlayerScripts.FirstOrDefault(p=>p&&p.actualClientId==sender&&p.isPlayerControlled):null;
-   if(!h||!player||!network.SpawnManager.SpawnedObjects.TryGetValue(remote,out NetworkObject no)||!no||!no.GetComponent<RemoteMarker>())return;
+   var round=StartOfRound.Instance;
+   var player=round?round.allPlayerScripts.FirstOrDefault(p=>p&&p.actualClientId==sender&&p.isPlayerControlled):null;
+   if(!round||!player||!network.SpawnManager.SpawnedObjects.TryGetValue(remote,out NetworkObject no)||!no||!no.GetComponent<RemoteMarker>())return;
    // The remote must be the player's active held item on the server, not pocketed. Client-side
    // state alone is not enough.
    var item=no.GetComponent<GrabbableObject>();bool heldByPlayer=item&&item.isHeld&&!item.isPocketed&&item.playerHeldBy==player&&player.currentlyHeldObjectServer==item;
@@ -84,7 +84,7 @@ namespace CruiserRecall {
    // The cooldown is checked before the placement rules, so a player on cooldown only sees the
    // remaining time.
    int wait=cooldown.Remaining(Time.unscaledTime);if(wait>0){Tell(sender,$"Cooldown: {wait}s remaining.");return;}
-   if(!RecallRules.CanUse(true,!player.isInsideFactory&&!player.isInHangarShipRoom,h.shipHasLanded,h.shipIsLeaving||h.travellingToNewLevel||h.inShipPhase,heldByPlayer)){
+   if(!RecallRules.CanUse(true,!player.isInsideFactory&&!player.isInHangarShipRoom,round.shipHasLanded,round.shipIsLeaving||round.travellingToNewLevel||round.inShipPhase,heldByPlayer)){
     Tell(sender,"Use outside while the ship is landed.");return;
    }
    try{
@@ -98,7 +98,7 @@ namespace CruiserRecall {
     // The hull is padded 1 m sideways and 3 m vertically so players standing on the roof or right
     // beside the car count as aboard.
     var occupiedBounds=Placement.Hull(car);occupiedBounds.Expand(new Vector3(1,3,1));
-    if(car.currentDriver||car.currentPassenger||h.allPlayerScripts.Any(p=>p&&p.isPlayerControlled&&!p.isPlayerDead&&occupiedBounds.Contains(Placement.RootMetres(car.transform,p.transform.position)))){Tell(sender,"Everyone must get off the cruiser.");return;}
+    if(car.currentDriver||car.currentPassenger||round.allPlayerScripts.Any(p=>p&&p.isPlayerControlled&&!p.isPlayerDead&&occupiedBounds.Contains(Placement.RootMetres(car.transform,p.transform.position)))){Tell(sender,"Everyone must get off the cruiser.");return;}
     var cargo=Placement.Cargo(car);
     // Above 1024 loose objects the recall is refused, which keeps the warp packet bounded.
     if(cargo.Count>WarpPacket.MaxCargo){Tell(sender,"Too much cargo.");return;}
