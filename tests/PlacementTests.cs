@@ -76,6 +76,21 @@ public class PlacementTests
     }
 
     [Fact]
+    public void ObstaclesThatEveryBodyColliderIgnoresDoNotBlock()
+    {
+        Level level = World.Load();
+        Collider wall = Level.Box("Wall", null, new Vector3(.65f, 1.5f, 8), new Vector3(.3f, 3, 30), "Colliders").GetComponent<Collider>();
+        Physics.IgnoreLayerCollision(0, wall.gameObject.layer);
+        try { Assert.True(Find(level).ok); }
+        finally { Physics.IgnoreLayerCollision(0, wall.gameObject.layer, false); }
+        Collider[] body = level.Car.GetComponentsInChildren<Collider>().Where(c => !c.isTrigger).ToArray();
+        Physics.IgnoreCollision(body[0], wall);
+        Assert.False(Find(level).ok);
+        foreach (Collider part in body) Physics.IgnoreCollision(part, wall);
+        Assert.True(Find(level).ok);
+    }
+
+    [Fact]
     public void GroundIsFoundUnderARoofAndCargoMustFit()
     {
         Level level = World.Load();
